@@ -1,0 +1,61 @@
+using IXVEVO.Hinch.Host.Configuration.Util;
+using Microsoft.Win32.TaskScheduler;
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Xunit;
+
+namespace IXVEVO.Hinch.Host.Configuration.Tests
+{
+    // One class, so that no two of these tests share TASKSCHEDULER_DIR at once.
+    public class InstallerTests
+    {
+        private const string Config = "HPDisplayService.exe.config";
+        private static readonly string BuildOutput = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string tasks = NewFolder();
+        private string target;
+
+        public InstallerTests()
+        {
+            Environment.SetEnvironmentVariable("TASKSCHEDULER_DIR", tasks);
+        }
+
+        [Fact]
+        public void DeleteSchedulerWithNameRemovesMatchingTasks()
+        {
+            Register("DisplayServiceTask", "DisplayServiceTask2", "OtherTask");
+            var installer = new Installer();
+            Assert.True(installer.DeleteSchedulerWithName("DisplayServiceTask"));
+            Assert.Equal(new[] { "OtherTask" }, TaskNames());
+            Assert.False(installer.DeleteSchedulerWithName("DisplayServiceTask"));
+        }
+
+        private static void Register(params string[] names)
+        {
+            using (var taskService = new TaskService())
+            {
+                foreach (var name in names)
+                {
+                    taskService.RootFolder.RegisterTaskDefinition(name, taskService.NewTask(), TaskCreation.CreateOrUpdate, null, null, TaskLogonType.Group, null);
+                }
+            }
+        }
+
+        private static string[] TaskNames()
+        {
+            using (var taskService = new TaskService())
+            {
+                return taskService.RootFolder.GetTasks(new Regex("")).Select(task => task.Name).ToArray();
+            }
+        }
+
+        private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
+        private static Process Start(string file, string arguments) =>
+            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
+    }
+}
