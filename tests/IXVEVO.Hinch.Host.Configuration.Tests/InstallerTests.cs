@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
+using InstallContext = System.Configuration.Install.InstallContext;
 
 namespace IXVEVO.Hinch.Host.Configuration.Tests
 {
@@ -25,6 +26,20 @@ namespace IXVEVO.Hinch.Host.Configuration.Tests
         }
 
         [Fact]
+        public void CommitWritesSchemeAndAddressAndRegistersTask()
+        {
+            Assert.Equal("wss://localhost:8080/HPHinchHostListener", Commit("SecureConnection=True"));
+            var task = XDocument.Load(Path.Combine(tasks, "DisplayServiceTask.xml")).Root;
+            Assert.Equal(target + @"\HPDisplayService.exe", task.Element("Actions").Element("ExecAction").Attribute("Path").Value);
+            Assert.Equal(3, task.Element("Triggers").Elements().Count());
+
+            Assert.Equal("ws://localhost:8080/HPHinchHostListener", Commit("SecureConnection=false"));
+
+            Assert.Throws<NullReferenceException>(() => Commit());
+            Assert.Equal("ws://localhost/HPHinchHostListener", ServerAddressPath());
+        }
+
+        [Fact]
         public void DeleteSchedulerWithNameRemovesMatchingTasks()
         {
             Register("DisplayServiceTask", "DisplayServiceTask2", "OtherTask");
@@ -33,6 +48,22 @@ namespace IXVEVO.Hinch.Host.Configuration.Tests
             Assert.Equal(new[] { "OtherTask" }, TaskNames());
             Assert.False(installer.DeleteSchedulerWithName("DisplayServiceTask"));
         }
+
+        private string Commit(params string[] parameters)
+        {
+            target = NewFolder();
+            File.Copy(Path.Combine(BuildOutput, Config), Path.Combine(target, Config));
+            var installer = new Installer
+            {
+                Context = new InstallContext(null, parameters.Concat(new[] { "ServerAddress=localhost:8080", "targetdir=" + target }).ToArray())
+            };
+            var state = new Hashtable();
+            installer.Install(state);
+            installer.Commit(state);
+            return ServerAddressPath();
+        }
+
+        private string ServerAddressPath() => XDocument.Load(Path.Combine(target, Config)).Descendants("value").Single().Value;
 
         private static void Register(params string[] names)
         {
