@@ -270,6 +270,11 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
                 // executable cannot be deleted.
                 KillRunningProcess();
 
+                // Tasks are removed before the files, because the task scheduler library is one of
+                // the files deleted below.
+                DeleteSchedulerWithName(HostServiceTaskName);
+                DeleteSchedulerWithName(HostInitialServiceTaskName);
+
                 // Files are deleted from the folder this installer assembly was loaded from, taken
                 // to be the install directory.
                 string installDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -290,11 +295,6 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
                         SafeDeleteDirectory(directory);
                     }
                 }
-
-                // Tasks are removed after the files, so a file deletion failure does not stop task
-                // cleanup.
-                DeleteSchedulerWithName(HostServiceTaskName);
-                DeleteSchedulerWithName(HostInitialServiceTaskName);
             }
             catch (Exception ex)
             {
@@ -331,9 +331,8 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
             {
                 logger?.WriteLog(EventLevel.Verbose, "Configuration::KillRunningProcess - Start");
                 var processes = Process.GetProcessesByName(HostServiceProcessName);
-                // Processes are only killed when more than one instance is found; a single
-                // instance is left running.
-                if (processes.Length > 1)
+                // Every running instance is killed.
+                if (processes.Length > 0)
                 {
                     logger?.WriteLog(EventLevel.Verbose, $"Configuration::KillRunningProcess - Number of process {processes.Length}");
                     foreach (var process in processes)

@@ -49,6 +49,27 @@ namespace IXVEVO.Hinch.Host.Configuration.Tests
             Assert.False(installer.DeleteSchedulerWithName("DisplayServiceTask"));
         }
 
+        [Fact]
+        public void UninstallStopsServiceAndRemovesTasksAndFiles()
+        {
+            var install = NewFolder();
+            foreach (var file in new[] { "IXVEVO.Hinch.Host.Configuration.dll", "NLog.dll", "Microsoft.Win32.TaskScheduler.dll", Config, "InstallHost.exe" })
+            {
+                File.Copy(Path.Combine(BuildOutput, file), Path.Combine(install, file));
+            }
+            File.WriteAllText(Path.Combine(install, "extra.txt"), "");
+            Directory.CreateDirectory(Path.Combine(install, "sub"));
+            Register("DisplayServiceTask", "DisplayInitialServiceTask", "OtherTask");
+            File.Copy("/bin/sleep", Path.Combine(install, "HPDisplayService"));
+            var service = Start(Path.Combine(install, "HPDisplayService"), "30");
+
+            Start("mono", $"\"{install}/InstallHost.exe\" /u \"{install}/IXVEVO.Hinch.Host.Configuration.dll\"").WaitForExit();
+
+            Assert.True(service.WaitForExit(5000));
+            Assert.Equal(new[] { "IXVEVO.Hinch.Host.Configuration.dll" }, Directory.GetFileSystemEntries(install).Select(Path.GetFileName));
+            Assert.Equal(new[] { "OtherTask" }, TaskNames());
+        }
+
         private string Commit(params string[] parameters)
         {
             target = NewFolder();
