@@ -32,9 +32,10 @@ namespace IXVEVO.Displays.Log
                 DeleteOldFileOnStartup = !append,
                 KeepFileOpen = false,
             };
-            var config = new LoggingConfiguration();
+            var factory = new LogFactory();
+            var config = new LoggingConfiguration(factory);
             config.AddRuleForAllLevels(target);
-            var factory = new LogFactory { Configuration = config };
+            factory.Configuration = config;
             logger = factory.GetLogger(string.IsNullOrEmpty(loggerName) ? logFileName : loggerName);
         }
 
