@@ -21,13 +21,13 @@ namespace InstallHost
                 {
                     var installer = (Installer)Activator.CreateInstance(type);
                     installer.Context = new InstallContext(null, args.Where(a => a.Contains("=")).ToArray());
-                    var state = new Hashtable();
                     if (args.Contains("/u"))
                     {
                         installer.Uninstall(null);
                     }
                     else
                     {
+                        var state = new Hashtable();
                         installer.Install(state);
                         installer.Commit(state);
                     }
