@@ -49,10 +49,9 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
         public Installer()
         {
             InitializeComponent();
-            var traceLevelEnum = EventLevel.LogAlways;
             logger = new NLogFileLogger(Environment.GetFolderPath
                 (Environment.SpecialFolder.LocalApplicationData) +
-                LogPath, LogFileName, traceLevelEnum, true, "");
+                LogPath, LogFileName, EventLevel.LogAlways, true, "");
         }
         #endregion
         #region Installation
@@ -76,8 +75,6 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
         }
         private void LoadConfigFile(string serverIP)
         {
-            string secConnection = null;
-
             string urlPath = "/HPHinchHostListener";
             XmlDocument doc = new XmlDocument();
             // Assumes "targetdir" is present; a missing value yields a path starting with a
@@ -101,10 +98,9 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
                                 string attrValue = settingChildNode.Attributes.GetNamedItem("name").Value;
                                 if (attrValue == "serverAddressPath")
                                 {
-                                    secConnection = IsSecureCon();
                                     // Writes into the first child of the setting, normally its
                                     // value element.
-                                    settingChildNode.ChildNodes[0].InnerText = secConnection + serverIP + urlPath;
+                                    settingChildNode.ChildNodes[0].InnerText = IsSecureCon() + serverIP + urlPath;
                                 }
                             }
 
