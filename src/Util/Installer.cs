@@ -65,7 +65,7 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
             CustomParameters parameters = new CustomParameters(Context);
 
 
-            // Stored in a field because IsSecureCon reads it while the config file is being
+            // Stored in a field because GetUrlScheme reads it while the config file is being
             // rewritten.
             secureConnection = parameters.SecureConnection;
             LoadConfigFile(parameters.ServerAddress);
@@ -73,7 +73,7 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
 
             base.Commit(stateSaver);
         }
-        private void LoadConfigFile(string serverIP)
+        private void LoadConfigFile(string serverAddress)
         {
             string urlPath = "/HPHinchHostListener";
             XmlDocument doc = new XmlDocument();
@@ -85,13 +85,13 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
             {
                 if (node.Name == "configuration")
                 {
-                    foreach (var index in node.ChildNodes.OfType<XmlElement>())
+                    foreach (var section in node.ChildNodes.OfType<XmlElement>())
                     {
-                        if (index.Name == "applicationSettings")
+                        if (section.Name == "applicationSettings")
                         {
                             // Only the first child of applicationSettings is searched, so the
                             // settings must sit in the first settings section.
-                            foreach (XmlElement settingChildNode in index.ChildNodes[0].ChildNodes)
+                            foreach (XmlElement settingChildNode in section.ChildNodes[0].ChildNodes)
                             {
                                 // Every element in that section must carry a "name" attribute, or
                                 // GetNamedItem returns null and this line throws.
@@ -100,7 +100,7 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
                                 {
                                     // Writes into the first child of the setting, normally its
                                     // value element.
-                                    settingChildNode.ChildNodes[0].InnerText = IsSecureCon() + serverIP + urlPath;
+                                    settingChildNode.ChildNodes[0].InnerText = GetUrlScheme() + serverAddress + urlPath;
                                 }
                             }
 
@@ -114,7 +114,7 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
         /// Any SecureConnection text containing "true" in any case selects the secure scheme; a
         /// null value throws.
         /// </summary>
-        private string IsSecureCon()
+        private string GetUrlScheme()
         {
             if (secureConnection.ToUpper().Contains("TRUE"))
             {
@@ -166,8 +166,8 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
                 td.Triggers.Add(logOnTrigger);
 
                 // The short delay gives registration time to complete before the first run.
-                var eventTrigger = new RegistrationTrigger { Enabled = true, Delay = new TimeSpan(0, 0, 3) };
-                td.Triggers.Add(eventTrigger);
+                var registrationTrigger = new RegistrationTrigger { Enabled = true, Delay = new TimeSpan(0, 0, 3) };
+                td.Triggers.Add(registrationTrigger);
 
                 // DaysOfWeek overrides the Monday given to the constructor, so the trigger fires
                 // daily.
@@ -229,21 +229,21 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
         /// Returns false on any failure instead of throwing; the value name is upper-cased before
         /// it is written.
         /// </summary>
-        private bool WriteLocalRegistryKey(string keyName, object Value, string regPath)
+        private bool WriteLocalRegistryKey(string keyName, object value, string regPath)
         {
             try
             {
-                RegistryKey MyReg;
+                RegistryKey registryKey;
                 RegistryKey rootKey = Registry.LocalMachine;
-                MyReg = rootKey.OpenSubKey(regPath ?? "", true);
-                if (MyReg == null)
+                registryKey = rootKey.OpenSubKey(regPath ?? "", true);
+                if (registryKey == null)
                 {
-                    MyReg = rootKey.CreateSubKey(regPath ?? "", true);
+                    registryKey = rootKey.CreateSubKey(regPath ?? "", true);
                 }
 
-                MyReg.SetValue(keyName.ToUpper(), Value);
+                registryKey.SetValue(keyName.ToUpper(), value);
                 rootKey.Close();
-                MyReg.Close();
+                registryKey.Close();
 
                 return true;
             }
@@ -358,8 +358,8 @@ namespace IXVEVO.Hinch.Host.Configuration.Util
                 {
                     // The name is used as an unescaped regex that can match anywhere in a task
                     // name, so every root-folder task containing it is deleted.
-                    Regex rx1 = new Regex(@"(" + schedulerUniqueName + ")");
-                    foreach (var task in taskService.RootFolder.GetTasks(rx1))
+                    Regex taskNameRegex = new Regex(@"(" + schedulerUniqueName + ")");
+                    foreach (var task in taskService.RootFolder.GetTasks(taskNameRegex))
                     {
                         // A running task is stopped before deletion so its instance does not keep
                         // running.
